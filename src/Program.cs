@@ -107,15 +107,7 @@ namespace RendaDex
                 if (isSilent)
                 {
                     // Detect existing install folder and install silently in place
-                    string path;
-                    if (IsAdministrator())
-                    {
-                        path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "EvvoTor");
-                    }
-                    else
-                    {
-                        path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "EvvoTor");
-                    }
+                    string path = DefaultInstallDirectory();
                     // Precedence is dir= first, then an existing installation, then the default
                     // folder for the current elevation.
                     string installDir = string.IsNullOrEmpty(customDir) ? (InstallerEngine.FindExistingInstallation() ?? path) : customDir;
@@ -151,6 +143,23 @@ namespace RendaDex
                     Application.Run(new ModernSetupForm(customDir, false));
                 }
             }
+        }
+
+        /// <summary>
+        /// The default install folder for the current elevation.
+        /// </summary>
+        internal static string DefaultInstallDirectory()
+        {
+            string path;
+            if (IsAdministrator())
+            {
+                path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "EvvoTor");
+            }
+            else
+            {
+                path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "EvvoTor");
+            }
+            return path;
         }
 
         /// <summary>
