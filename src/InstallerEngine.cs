@@ -328,9 +328,9 @@ namespace RendaDex
         {
             try
             {
-                // The trailing backslash keeps the prefix test below from matching a sibling
+                // The trailing separator keeps the prefix test below from matching a sibling
                 // folder.
-                string basePath = Path.GetFullPath(targetDir).TrimEnd('\\') + "\\";
+                string basePath = Path.GetFullPath(targetDir).TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 foreach (string rel in LegacyExtraFiles)
                 {
                     try
