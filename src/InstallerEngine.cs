@@ -111,7 +111,7 @@ namespace RendaDex
             string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             string localApps = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs");
             candidates.Add(Path.Combine(programFiles, "EvvoTor"));
-            candidates.Add(Path.Combine(programFiles, "EvvoTor"));
+            candidates.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "EvvoTor"));
             candidates.Add(Path.Combine(localApps, "EvvoTor"));
             candidates.Add(Path.Combine(localApps, "EvvoTor"));
             return candidates;

@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace RendaDex
@@ -66,9 +67,10 @@ namespace RendaDex
                 {
                     ProcessStartInfo psi = new ProcessStartInfo();
                     psi.FileName = Application.ExecutablePath;
-                    // Each argument is re-quoted with embedded quotes escaped, so the elevated
-                    // copy receives the same switches and dir= value.
-                    psi.Arguments = string.Join(" ", Array.ConvertAll(args, a => "\"" + a.Replace("\"", "\\\"") + "\""));
+                    // Each argument is re-quoted with embedded quotes escaped and the backslashes
+                    // before a quote or the end doubled, so the elevated copy receives the same
+                    // switches and dir= value.
+                    psi.Arguments = string.Join(" ", Array.ConvertAll(args, a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""));
                     psi.Verb = "runas";
                     psi.UseShellExecute = true;
                     Process.Start(psi);

@@ -67,7 +67,7 @@ namespace RendaDex.Tests
         }
 
         [Fact]
-        public void NoElevateInstallsForAnotherUser()
+        public void NoElevateInstallsForAnotherUserAndTheHandOffKeepsTheArguments()
         {
             using (Sandbox box = new Sandbox())
             {
@@ -91,6 +91,16 @@ namespace RendaDex.Tests
                 Assert.True(File.Exists(Path.Combine(box.App, "EvvoTor.exe")));
                 Assert.Equal(box.App, box.UninstallEntry("InstallLocation"));
                 Assert.DoesNotContain("Elevation", box.Log);
+
+                // Unelevated, each copy hands off to the next with the same arguments, a trailing
+                // backslash included, until the setup is gone.
+                string started = "Setup started. Command: " + setup + " /silent dir=" + box.Root + "\\\r\n";
+                string handOff = "--reuid=65534 --regid=65534 --clear-groups mono " + setup + " /silent 'dir=" + box.Root + "\\'";
+                Assert.Equal(0, box.Run("setpriv", handOff));
+                for (int i = 0; i < 100 && box.Log.Split(new[] { started }, StringSplitOptions.None).Length < 3; i++) Thread.Sleep(100);
+                File.Delete(setup);
+                for (int i = 0; i < 100 && box.Run("pgrep", "-f " + setup) == 0; i++) Thread.Sleep(100);
+                Assert.True(box.Log.Split(new[] { started }, StringSplitOptions.None).Length >= 3, box.Log);
             }
         }
 
