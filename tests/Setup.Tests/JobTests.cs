@@ -86,8 +86,9 @@ namespace RendaDex.Tests
                     box.Variables["XAUTHORITY"] = Path.Combine(box.Root, "xauth");
                 }
                 box.Run("chmod", "-R a+rwX " + box.Root);
+                string asNobody = "--reuid=65534 --regid=65534 --clear-groups mono " + setup;
 
-                Assert.Equal(0, box.Run("setpriv", "--reuid=65534 --regid=65534 --clear-groups mono " + setup + " /user /silent dir=" + box.App));
+                Assert.Equal(0, box.Run("setpriv", asNobody + " /user /silent dir=" + box.App));
                 Assert.True(File.Exists(Path.Combine(box.App, "EvvoTor.exe")));
                 Assert.Equal(box.App, box.UninstallEntry("InstallLocation"));
                 Assert.DoesNotContain("Elevation", box.Log);
@@ -95,12 +96,12 @@ namespace RendaDex.Tests
                 // Unelevated, each copy hands off to the next with the same arguments, a trailing
                 // backslash included, until the setup is gone.
                 string started = "Setup started. Command: " + setup + " /silent dir=" + box.Root + "\\\r\n";
-                string handOff = "--reuid=65534 --regid=65534 --clear-groups mono " + setup + " /silent 'dir=" + box.Root + "\\'";
-                Assert.Equal(0, box.Run("setpriv", handOff));
-                for (int i = 0; i < 100 && box.Log.Split(new[] { started }, StringSplitOptions.None).Length < 3; i++) Thread.Sleep(100);
+                Func<int> copiesStarted = () => box.Log.Split(new[] { started }, StringSplitOptions.None).Length - 1;
+                Assert.Equal(0, box.Run("setpriv", asNobody + " /silent 'dir=" + box.Root + "\\'"));
+                for (int i = 0; i < 100 && copiesStarted() < 2; i++) Thread.Sleep(100);
                 File.Delete(setup);
                 for (int i = 0; i < 100 && box.Run("pgrep", "-f " + setup) == 0; i++) Thread.Sleep(100);
-                Assert.True(box.Log.Split(new[] { started }, StringSplitOptions.None).Length >= 3, box.Log);
+                Assert.True(copiesStarted() >= 2, box.Log);
             }
         }
 
