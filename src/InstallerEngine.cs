@@ -446,7 +446,7 @@ namespace RendaDex
                             byte[] rawBytes = src.ToArray();
 
                             byte[] iv = null;
-                            int ivOffset = 0;
+                            int cipherOffset = 0;
                             // NHP2 header: 16-byte IV and an HMAC-SHA256 over header and ciphertext,
                             // which is verified before any decryption.
                             if (rawBytes.Length >= 52 && rawBytes[0] == 0x4E && rawBytes[1] == 0x48 && rawBytes[2] == 0x50 && rawBytes[3] == 0x32)
@@ -458,7 +458,7 @@ namespace RendaDex
                                 Buffer.BlockCopy(rawBytes, 4, iv, 0, 16);
                                 byte[] expectedMac = new byte[32];
                                 Buffer.BlockCopy(rawBytes, 20, expectedMac, 0, 32);
-                                ivOffset = 52;
+                                cipherOffset = 52;
                                 using (HMACSHA256 hmac = new HMACSHA256(MacKey))
                                 {
                                     // The MAC covers the magic and IV (bytes 0-19) and then the
@@ -466,7 +466,7 @@ namespace RendaDex
                                     // the packager must hash the same two ranges in the same
                                     // order.
                                     hmac.TransformBlock(rawBytes, 0, 20, null, 0);
-                                    hmac.TransformFinalBlock(rawBytes, ivOffset, rawBytes.Length - ivOffset);
+                                    hmac.TransformFinalBlock(rawBytes, cipherOffset, rawBytes.Length - cipherOffset);
                                     byte[] actual = hmac.Hash;
                                     int diff = 0;
                                     // Mismatches are ORed together instead of returning at the
@@ -487,7 +487,7 @@ namespace RendaDex
                                 aes.Mode = CipherMode.CBC;
                                 aes.Padding = PaddingMode.PKCS7;
 
-                                using (MemoryStream ms = new MemoryStream(rawBytes, ivOffset, rawBytes.Length - ivOffset, false))
+                                using (MemoryStream ms = new MemoryStream(rawBytes, cipherOffset, rawBytes.Length - cipherOffset, false))
                                 using (ICryptoTransform decryptor = aes.CreateDecryptor())
                                 using (CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
                                 using (MemoryStream decryptedMs = new MemoryStream())
@@ -726,11 +726,11 @@ namespace RendaDex
 
                 // Without targetDir, the folder of the running exe is used. That is the install
                 // dir when uninstall.exe runs from its installed copy.
-                string exePath = !String.IsNullOrEmpty(targetDir) ? Path.GetFullPath(targetDir) : Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
+                string installDir = !String.IsNullOrEmpty(targetDir) ? Path.GetFullPath(targetDir) : Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
 
                 // Defensive: if the resolved directory doesn't look like a real EvvoTor
                 // install, look up the uninstall registry entry for the actual install dir.
-                if (!File.Exists(Path.Combine(exePath, "EvvoTor.exe")))
+                if (!File.Exists(Path.Combine(installDir, "EvvoTor.exe")))
                 {
                     try
                     {
@@ -741,7 +741,7 @@ namespace RendaDex
                                 object iloc = uninstKey == null ? null : uninstKey.GetValue("InstallLocation");
                                 if (iloc != null && !String.IsNullOrEmpty(iloc.ToString()) && File.Exists(Path.Combine(iloc.ToString(), "EvvoTor.exe")))
                                 {
-                                    exePath = Path.GetFullPath(iloc.ToString());
+                                    installDir = Path.GetFullPath(iloc.ToString());
                                     break;
                                 }
                             }
@@ -750,25 +750,25 @@ namespace RendaDex
                     catch { }
                 }
 
-                if (!File.Exists(Path.Combine(exePath, "EvvoTor.exe")))
+                if (!File.Exists(Path.Combine(installDir, "EvvoTor.exe")))
                 {
                     // Last-ditch fallback: look up any known candidate install directory.
                     string candidate = FindExistingInstallation();
                     if (!String.IsNullOrEmpty(candidate) && File.Exists(Path.Combine(candidate, "EvvoTor.exe")))
-                        exePath = candidate;
+                        installDir = candidate;
                 }
 
                 // The trailing separator makes every StartsWith test below a true containment
                 // check. For example, "C:\App\" does not prefix "C:\App2\x".
-                if (!exePath.EndsWith(Path.DirectorySeparatorChar.ToString())) exePath += Path.DirectorySeparatorChar;
+                if (!installDir.EndsWith(Path.DirectorySeparatorChar.ToString())) installDir += Path.DirectorySeparatorChar;
 
                 Report(progress, "Removing shortcuts and registration...", 30);
 
-                Environment.SpecialFolder[] desktops = new Environment.SpecialFolder[] {
+                Environment.SpecialFolder[] shortcutFolders = new Environment.SpecialFolder[] {
                     Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Programs,
                     Environment.SpecialFolder.CommonDesktopDirectory, Environment.SpecialFolder.CommonPrograms
                 };
-                foreach (Environment.SpecialFolder folder in desktops)
+                foreach (Environment.SpecialFolder folder in shortcutFolders)
                 {
                     try
                     {
@@ -821,10 +821,10 @@ namespace RendaDex
                 // without a logoff.
                 try { SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero); } catch { }
 
-                string manifestFile = Path.Combine(exePath, "install.manifest");
+                string manifestFile = Path.Combine(installDir, "install.manifest");
                 // This is the folder whose contents are never deleted from the manifest, and which
                 // is removed only when removeUserData is set.
-                string dataDir = Path.GetFullPath(Path.Combine(exePath, "data")); // Legacy data folder
+                string dataDir = Path.GetFullPath(Path.Combine(installDir, "data")); // Legacy data folder
                 string dataDirNorm = dataDir;
                 if (!dataDirNorm.EndsWith(Path.DirectorySeparatorChar.ToString())) dataDirNorm += Path.DirectorySeparatorChar;
                 
@@ -850,10 +850,10 @@ namespace RendaDex
                         try
                         {
                             string relNorm = rel.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
-                            string abs = Path.GetFullPath(Path.Combine(exePath, relNorm));
+                            string abs = Path.GetFullPath(Path.Combine(installDir, relNorm));
                             // Must stay strictly inside the install dir (never the dir itself).
-                            if (!abs.StartsWith(exePath, StringComparison.OrdinalIgnoreCase)) continue;
-                            if (abs.Equals(exePath, StringComparison.OrdinalIgnoreCase)) continue;
+                            if (!abs.StartsWith(installDir, StringComparison.OrdinalIgnoreCase)) continue;
+                            if (abs.Equals(installDir, StringComparison.OrdinalIgnoreCase)) continue;
                             // Never touch anything under the data folder (legacy layout) or
                             // under AppData\EvvoTor (current layout) — even if the
                             // manifest, a stale shortcut path, or a join quirk points
@@ -871,7 +871,7 @@ namespace RendaDex
                                 if ((info.Attributes & FileAttributes.ReparsePoint) != 0) continue;
                                 // Also reject when any ancestor below the install root is a reparse point.
                                 DirectoryInfo parent = new DirectoryInfo(Path.GetDirectoryName(abs));
-                                DirectoryInfo installRoot = new DirectoryInfo(exePath);
+                                DirectoryInfo installRoot = new DirectoryInfo(installDir);
                                 bool ancestorReparse = false;
                                 // The walk stops at the install root. Containment was already
                                 // checked above, so the loop always reaches the root unless a
@@ -895,7 +895,7 @@ namespace RendaDex
                     foreach (string kf in knownFiles)
                     {
                         try {
-                            string f = Path.Combine(exePath, kf);
+                            string f = Path.Combine(installDir, kf);
                             if (File.Exists(f) && !f.Equals(Application.ExecutablePath, StringComparison.OrdinalIgnoreCase)) File.Delete(f);
                         } catch { }
                     }
@@ -906,7 +906,7 @@ namespace RendaDex
                     string[] pDirs = new string[] { "assets", "icons", "ui" };
                     foreach (string pd in pDirs)
                     {
-                        string fp = Path.Combine(exePath, pd);
+                        string fp = Path.Combine(installDir, pd);
                         // assets, icons and ui are removed only once they are completely empty, so
                         // stray user files keep the folder.
                         if (Directory.Exists(fp) && !fp.StartsWith(dataDirNorm, StringComparison.OrdinalIgnoreCase) && Directory.GetFiles(fp).Length == 0 && Directory.GetDirectories(fp).Length == 0)
@@ -926,15 +926,15 @@ namespace RendaDex
                     try { if (appDataEvvoTor != null && Directory.Exists(appDataEvvoTor)) Directory.Delete(appDataEvvoTor, true); } catch { }
                     // Also clean up the LocalAppData mirror if it was ever written there.
                     try {
-                        string la = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                        if (!String.IsNullOrEmpty(la)) {
-                            string laNote = Path.Combine(la, "EvvoTor");
-                            if (Directory.Exists(laNote)) Directory.Delete(laNote, true);
+                        string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                        if (!String.IsNullOrEmpty(localAppData)) {
+                            string localAppDataEvvoTor = Path.Combine(localAppData, "EvvoTor");
+                            if (Directory.Exists(localAppDataEvvoTor)) Directory.Delete(localAppDataEvvoTor, true);
                         }
                     } catch { }
                 }
 
-                File.AppendAllText(logFile, String.Format("[{0}] Uninstalled files from: {1} (data removed: {2})\r\n", DateTime.Now, exePath, removeUserData));
+                File.AppendAllText(logFile, String.Format("[{0}] Uninstalled files from: {1} (data removed: {2})\r\n", DateTime.Now, installDir, removeUserData));
                 Report(progress, "Uninstallation complete.", 100);
 
                 if (!silent && progress == null)
@@ -943,7 +943,7 @@ namespace RendaDex
                 // The manifest goes last, after the message box. A failure before this point
                 // leaves it for a later retry.
                 try { if (File.Exists(manifestFile)) File.Delete(manifestFile); } catch { }
-                ScheduleUninstallerRemoval(exePath, logFile);
+                ScheduleUninstallerRemoval(installDir, logFile);
 
                 // Without a progress callback, the process ends here and true is never returned.
                 // UI-driven callers get true.
@@ -1117,11 +1117,11 @@ namespace RendaDex
                     string libFile = Path.Combine(candidate, "library.json");
                     if (File.Exists(libFile))
                     {
-                        string stamp = Path.Combine(candidate, "library.json.bak");
+                        string libBak = Path.Combine(candidate, "library.json.bak");
                         // Each install overwrites the previous .bak, so only the most recent
                         // pre-install copy is kept.
-                        File.Copy(libFile, stamp, true);
-                        if (logFile != null) File.AppendAllText(logFile, String.Format("[{0}] Backed up {1} to {2}\r\n", DateTime.Now, libFile, stamp));
+                        File.Copy(libFile, libBak, true);
+                        if (logFile != null) File.AppendAllText(logFile, String.Format("[{0}] Backed up {1} to {2}\r\n", DateTime.Now, libFile, libBak));
                     }
                     // Also mirror the previous-version recovery slot if present.
                     string prev = Path.Combine(candidate, "library.previous.json");
