@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
 using System.Diagnostics;
 using System.Collections.Generic;
@@ -387,7 +386,7 @@ namespace RendaDex
                 Report(progress, "Preparing installation environment...", 6);
                 Thread.Sleep(60);
 
-                // 1. Prerequisites (WebView2)
+                // Prerequisites (WebView2)
                 bool wvInstalled = IsWebView2Installed();
                 if (!wvInstalled)
                 {
@@ -579,7 +578,7 @@ namespace RendaDex
                                                 
                                                 // This maps extraction onto 40-75 %. For example,
                                                 // entry 10 of 20 gives 40 + 0.5 * 35 = 57.
-                                                int progPct = 40 + (int)(((double)processed / (double)totalEntries) * 35.0);
+                                                int progPct = 40 + (int)(((double)processed / totalEntries) * 35.0);
                                                 Report(progress, "Writing " + entry.Name + "...", progPct);
                                                 Thread.Sleep(30);
                                             }
@@ -1029,11 +1028,10 @@ namespace RendaDex
             // user choosing Cancel, or the unattended deadline passing.
             while (true)
             {
-                List<Process> allProcs = new List<Process>();
-                allProcs.AddRange(Process.GetProcessesByName("EvvoTor"));
-                allProcs.AddRange(Process.GetProcessesByName("EvvoTor-x86"));
-                Process[] procs = allProcs.ToArray();
-                if (procs.Length == 0) return true;
+                List<Process> procs = new List<Process>();
+                procs.AddRange(Process.GetProcessesByName("EvvoTor"));
+                procs.AddRange(Process.GetProcessesByName("EvvoTor-x86"));
+                if (procs.Count == 0) return true;
 
                 if (progress != null) Report(progress, "Requesting EvvoTor to save and close...", 12);
 

@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
@@ -109,10 +106,9 @@ namespace RendaDex
                 if (isSilent)
                 {
                     // Detect existing install folder and install silently in place
-                    string path = DefaultInstallDirectory();
                     // Precedence is dir= first, then an existing installation, then the default
                     // folder for the current elevation.
-                    string installDir = string.IsNullOrEmpty(customDir) ? (InstallerEngine.FindExistingInstallation() ?? path) : customDir;
+                    string installDir = string.IsNullOrEmpty(customDir) ? (InstallerEngine.FindExistingInstallation() ?? DefaultInstallDirectory()) : customDir;
 
                     if (isUpdate)
                     {
